@@ -1,0 +1,7 @@
+namespace BeldaRen.AirStream.Configuration
+{
+    public interface IServiceModule
+    {
+        void Load();
+    }
+}

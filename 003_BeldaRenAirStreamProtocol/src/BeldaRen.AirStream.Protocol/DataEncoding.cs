@@ -1,0 +1,8 @@
+namespace BeldaRen.AirStream.Protocol
+{
+    public enum DataEncoding
+    {
+        Default,
+        ZigZag
+    }
+}

@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace BeldaRen.AirStream.Protocol
+{
+    public interface IAirStreamPeer
+    {
+        Task<T> GetService<T>(string serviceName);
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace BeldaRen.AirStream.Protocol
+{
+    public interface IServiceFactory
+    {
+        object CreateInstance(System.Type serviceType);
+    }
+}

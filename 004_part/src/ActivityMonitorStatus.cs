@@ -1,0 +1,10 @@
+namespace BeldaRen.AirStream.Gateway.Protocol
+{
+    public enum ActivityMonitorStatus
+    {
+        Unknown,
+        Off,
+        Passive,
+        Active,
+    }
+}

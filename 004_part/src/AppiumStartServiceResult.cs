@@ -1,0 +1,8 @@
+namespace BeldaRen.AirStream.Gateway.Protocol
+{
+    public enum AppiumStartServiceResult
+    {
+        Normal,
+        UnstoppableChrome,
+    }
+}

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Reflection;
 using BeldaRen.AirStream.Framework;
 using BeldaRen.AirStream.Framework.Diagnostics;
-using BeldaRen.AirStream.Framework.Extensions;
 using BeldaRen.AirStream.Framework.IO;
 using BeldaRen.AirStream.Framework.Reflection;
 

@@ -268,7 +268,7 @@ namespace BeldaRen.DeviceConnect.Cli
                         {
                             ex = WrapCancelException(ex, cts.Token);
 
-                            if (_config.ErrorMode == AppiumSelfTestErrorMode.LogAndContinue)
+                            if (_config.ErrorMode == AppiumSelfTestErrorMode.Continue)
                             {
                                 _log.Failure(displayName, ex);
                             }

@@ -146,7 +146,7 @@ namespace BeldaRen.DeviceConnect.Cli
 
             switch (_config.LogCaptureMode)
             {
-                case NativeBrowserSelfTestLogCaptureMode.Everything:
+                case NativeBrowserSelfTestLogCaptureMode.BeforeAndAfter:
                     _log.Info("Capturing system logs.");
                     await SystemLogCapture("Before");
                     break;
@@ -183,8 +183,8 @@ namespace BeldaRen.DeviceConnect.Cli
 
             switch (_config.LogCaptureMode)
             {
-                case NativeBrowserSelfTestLogCaptureMode.Everything:
-                case NativeBrowserSelfTestLogCaptureMode.ErrorsOnly:
+                case NativeBrowserSelfTestLogCaptureMode.BeforeAndAfter:
+                case NativeBrowserSelfTestLogCaptureMode.After:
                     _log.Info("Capturing system logs.");
                     await SystemLogCapture("After");
                     break;
@@ -231,7 +231,7 @@ namespace BeldaRen.DeviceConnect.Cli
                         {
                             var wrappedException = WrapCancelException(exception, cts.Token);
 
-                            if (_config.ErrorMode == NativeBrowserSelfTestErrorMode.IgnoreAll)
+                            if (_config.ErrorMode == NativeBrowserSelfTestErrorMode.Continue)
                             {
                                 _log.Failure(displayName, wrappedException);
                             }

@@ -131,14 +131,14 @@ namespace BeldaRen.DeviceConnect.Cli {
         public async Task InitializeAsync() {
             _gatewayPeer = await _peer.Connect(_ticket.GatewayAddress ?? _host, _ticket.GatewayPort, "NativeBrowserTestClient");
 
-            _gateway = await _gatewayPeer.GetService<IAirStreamGatewayService>("com.beldareninc.airstream.gateway", 1);
+            _gateway = await _gatewayPeer.GetService<IAirStreamGatewayService>(AirStreamGatewayServiceConstants.ServiceName, AirStreamGatewayServiceConstants.ServiceVersion);
 
             await _gateway.RedeemTicket(_ticket);
 
             await LaunchWebBrowser();
 
             switch (_os) {
-                case DeviceOperatingSystem.iOS:
+                case DeviceOperatingSystem.Ios:
                     _client = await InitializeIOSWebDebuggingProtocolClient();
 
                     break;

@@ -1,0 +1,6 @@
+namespace BeldaRen.AirStream.Framework.Async.Diagnostics
+{
+    public class DefaultLogProvider
+    {
+    }
+}

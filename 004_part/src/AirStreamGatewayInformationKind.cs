@@ -1,0 +1,9 @@
+using BeldaRen.AirStream.Protocol;
+
+namespace BeldaRen.AirStream.Gateway.Protocol
+{
+    [ClientDependency(ClientDependency.Required)]
+    public enum AirStreamGatewayInformationKind
+    {
+    }
+}

@@ -1,0 +1,14 @@
+using BeldaRen.AirStream.Protocol;
+
+namespace BeldaRen.AirStream.Hub.Protocol
+{
+    [ClientDependency(ClientDependency.Required)]
+    public enum DeviceOperatingSystem
+    {
+        Unknown,
+        Auto,
+        Ios,
+        Android,
+        Browser
+    }
+}

@@ -442,6 +442,13 @@ namespace BeldaRen.AirStream.Protocol
                     return;
                 }
 
+                if (target.Item1 is TaskCompletionSource<object>)
+                {
+                    // An answer only completes its call: read it here, in order.
+                    target.Item2(stream, target.Item1, this, channel);
+                    return;
+                }
+
                 Task.Run(() =>
                 {
                     var previous = ServiceOperationContext.RemotePeer;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -13,10 +14,19 @@ namespace BeldaRen.AirStream.Protocol
     /// </summary>
     internal static class ObjectCodec
     {
-        private static readonly ConcurrentDictionary<Type, PropertyInfo[]> _slots = new ConcurrentDictionary<Type, PropertyInfo[]>();
+        private static readonly ConcurrentDictionary<Type, Dictionary<int, PropertyInfo>> _slots = new ConcurrentDictionary<Type, Dictionary<int, PropertyInfo>>();
         private static readonly Lazy<ConcurrentDictionary<Guid, Type>> _interfaces = new Lazy<ConcurrentDictionary<Guid, Type>>(FindInterfaces);
 
+        private static readonly ConcurrentDictionary<Type, Guid> _ids = new ConcurrentDictionary<Type, Guid>();
+        private static readonly ConcurrentDictionary<Tuple<Type, Type>, Dictionary<int, PropertyInfo>> _setters = new ConcurrentDictionary<Tuple<Type, Type>, Dictionary<int, PropertyInfo>>();
+        private static readonly ConcurrentDictionary<Tuple<Type, Type>, Type> _dataInterfaces = new ConcurrentDictionary<Tuple<Type, Type>, Type>();
+
         public static Guid GetInterfaceId(Type type)
+        {
+            return _ids.GetOrAdd(type, FindInterfaceId);
+        }
+
+        private static Guid FindInterfaceId(Type type)
         {
             var definition = type.IsGenericType ? type.GetGenericTypeDefinition() : type;
             var attribute = definition.GetCustomAttribute<GuidAttribute>();
@@ -31,12 +41,12 @@ namespace BeldaRen.AirStream.Protocol
         /// <summary>
         /// Gets the properties of a data interface and of its bases that carry a slot.
         /// </summary>
-        public static PropertyInfo[] GetSlotProperties(Type type)
+        public static Dictionary<int, PropertyInfo> GetSlotProperties(Type type)
         {
             return _slots.GetOrAdd(type, t => new[] { t }.Concat(t.GetInterfaces())
                 .SelectMany(i => i.GetProperties())
                 .Where(p => p.GetCustomAttribute<SlotAttribute>() != null)
-                .ToArray());
+                .ToDictionary(p => p.GetCustomAttribute<SlotAttribute>().Slot));
         }
 
         public static void WriteKey(BinaryWriter writer, int field, int wireType)
@@ -116,7 +126,7 @@ namespace BeldaRen.AirStream.Protocol
             else if (type.IsInterface)
             {
                 WriteKey(writer, field, Codec.WireTypeInterfaceTag);
-                var dataType = type.IsGenericType ? type : FindDataInterface(value.GetType(), type);
+                var dataType = type.IsGenericType ? type : _dataInterfaces.GetOrAdd(Tuple.Create(value.GetType(), type), FindDataInterface);
                 Codec.WriteGuid(writer, GetInterfaceId(dataType));
                 WriteObject(writer, dataType, value);
             }
@@ -131,9 +141,9 @@ namespace BeldaRen.AirStream.Protocol
         /// </summary>
         public static void WriteObject(BinaryWriter writer, Type type, object value)
         {
-            foreach (var property in GetSlotProperties(type))
+            foreach (var slot in GetSlotProperties(type))
             {
-                WriteField(writer, property.GetCustomAttribute<SlotAttribute>().Slot, property.PropertyType, property.GetValue(value));
+                WriteField(writer, slot.Key, slot.Value.PropertyType, slot.Value.GetValue(value));
             }
 
             WriteKey(writer, 0, Codec.WireTypeGroupEnd);
@@ -245,11 +255,11 @@ namespace BeldaRen.AirStream.Protocol
         private static object ReadObject(BinaryReader reader, Type type, IServiceObjectFactory factory)
         {
             var value = factory.Create(type);
-            var concrete = value.GetType();
-            var slots = GetSlotProperties(type).ToDictionary(p => p.GetCustomAttribute<SlotAttribute>().Slot);
+            var slots = GetSlotProperties(type);
+            var setters = _setters.GetOrAdd(Tuple.Create(value.GetType(), type), t => slots.ToDictionary(p => p.Key, p => t.Item1.GetProperty(p.Value.Name)));
 
             ReadFields(reader, field => slots.TryGetValue(field, out var property) ? property.PropertyType : null,
-                (field, fieldValue) => concrete.GetProperty(slots[field].Name).SetValue(value, fieldValue), factory);
+                (field, fieldValue) => setters[field].SetValue(value, fieldValue), factory);
 
             return value;
         }
@@ -264,8 +274,11 @@ namespace BeldaRen.AirStream.Protocol
             return _interfaces.Value.TryGetValue(id, out var type) && declared.IsAssignableFrom(type) ? type : declared;
         }
 
-        private static Type FindDataInterface(Type concrete, Type declared)
+        private static Type FindDataInterface(Tuple<Type, Type> types)
         {
+            var concrete = types.Item1;
+            var declared = types.Item2;
+
             // Send the most derived data interface that the value implements, so the receiver can read all of it.
             return concrete.GetInterfaces()
                 .Where(i => declared.IsAssignableFrom(i) && i.GetCustomAttribute<GuidAttribute>() != null)

@@ -20,6 +20,8 @@ namespace BeldaRen.AirStream.Protocol
             .DefineDynamicModule("DataObjects");
 
         private readonly ConcurrentDictionary<Type, Type> _dataTypes = new ConcurrentDictionary<Type, Type>();
+        private readonly ConcurrentDictionary<Type, Action<Stream, object, IServiceObjectContext, int>> _dispatchers =
+            new ConcurrentDictionary<Type, Action<Stream, object, IServiceObjectContext, int>>();
 
         public static T New<T>()
         {
@@ -55,6 +57,11 @@ namespace BeldaRen.AirStream.Protocol
         }
 
         public Action<Stream, object, IServiceObjectContext, int> GetMessageDispatcher(Type type)
+        {
+            return _dispatchers.GetOrAdd(type, this.CreateMessageDispatcher);
+        }
+
+        private Action<Stream, object, IServiceObjectContext, int> CreateMessageDispatcher(Type type)
         {
             var methods = new[] { type }.Concat(type.GetInterfaces())
                 .SelectMany(i => i.GetMethods().Select(m => new { Id = ObjectCodec.GetInterfaceId(i), Method = m }))
@@ -97,7 +104,7 @@ namespace BeldaRen.AirStream.Protocol
                 if (responseChannel != 0)
                 {
                     task.ContinueWith((t, state) => this.SendResult(t, valueType, (MessageDispatchContinuationState)state),
-                        new MessageDispatchContinuationState(context, responseChannel));
+                        new MessageDispatchContinuationState(context, responseChannel), TaskContinuationOptions.ExecuteSynchronously);
                 }
             };
         }
@@ -187,9 +194,18 @@ namespace BeldaRen.AirStream.Protocol
             internal IServiceObjectContext Context;
             internal ServiceObjectFactory Factory;
 
+            private static readonly ConcurrentDictionary<MethodInfo, Tuple<SlotAttribute, Type, Type, MethodInfo>> _methods =
+                new ConcurrentDictionary<MethodInfo, Tuple<SlotAttribute, Type, Type, MethodInfo>>();
+
             protected override object Invoke(MethodInfo targetMethod, object[] args)
             {
-                var slot = targetMethod.GetCustomAttribute<SlotAttribute>();
+                var call = _methods.GetOrAdd(targetMethod, m =>
+                {
+                    var valueType = m.ReturnType.IsGenericType ? m.ReturnType.GetGenericArguments()[0] : typeof(INull);
+                    return Tuple.Create(m.GetCustomAttribute<SlotAttribute>(), valueType, typeof(IResult<>).MakeGenericType(valueType),
+                        typeof(ServiceProxy).GetMethod(nameof(Cast), BindingFlags.NonPublic | BindingFlags.Static).MakeGenericMethod(valueType));
+                });
+                var slot = call.Item1;
 
                 if (slot == null)
                 {
@@ -197,7 +213,7 @@ namespace BeldaRen.AirStream.Protocol
                 }
 
                 var returnType = targetMethod.ReturnType;
-                var valueType = returnType.IsGenericType ? returnType.GetGenericArguments()[0] : typeof(INull);
+                var resultType = call.Item3;
                 TaskCompletionSource<object> completion = null;
                 var responseChannel = 0;
 
@@ -207,7 +223,6 @@ namespace BeldaRen.AirStream.Protocol
                     responseChannel = this.Context.BindObject(completion, (stream, state, context, channel) =>
                     {
                         context.ReleaseObject(channel);
-                        var resultType = typeof(IResult<>).MakeGenericType(valueType);
                         object result = null;
 
                         try
@@ -276,9 +291,7 @@ namespace BeldaRen.AirStream.Protocol
                     return completion.Task;
                 }
 
-                return typeof(ServiceProxy).GetMethod(nameof(Cast), BindingFlags.NonPublic | BindingFlags.Static)
-                    .MakeGenericMethod(valueType)
-                    .Invoke(null, new object[] { completion.Task });
+                return call.Item4.Invoke(null, new object[] { completion.Task });
             }
 
             private static async Task<T> Cast<T>(Task<object> task)

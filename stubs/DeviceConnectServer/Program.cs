@@ -22,6 +22,7 @@ namespace DeviceConnectServer
             hub.AddService<IAirStreamHubService, HubService>(DeviceConnectApi.HubServiceName, DeviceConnectApi.HubServiceVersion);
             hub.Listen(new IPEndPoint(IPAddress.Loopback, HubPort));
             Console.WriteLine("Hub listening on 127.0.0.1:{0}", HubPort);
+            Console.WriteLine("Ready");
 
             Thread.Sleep(Timeout.Infinite);
         }

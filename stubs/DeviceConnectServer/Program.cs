@@ -4,6 +4,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Threading;
+using BeldaRen.AirStream.Gateway.Protocol;
 using BeldaRen.AirStream.Hub.Protocol;
 using BeldaRen.AirStream.Protocol;
 using BeldaRen.DeviceConnect.Cli;
@@ -22,6 +23,11 @@ namespace DeviceConnectServer
             hub.AddService<IAirStreamHubService, HubService>(DeviceConnectApi.HubServiceName, DeviceConnectApi.HubServiceVersion);
             hub.Listen(new IPEndPoint(IPAddress.Loopback, HubPort));
             Console.WriteLine("Hub listening on 127.0.0.1:{0}", HubPort);
+
+            var gateway = new AirStreamPeer(new AirStreamPeerConfiguration { ServiceFactory = new ServiceFactory(farm) });
+            gateway.AddService<IAirStreamGatewayService, GatewayService>(AirStreamGatewayServiceConstants.ServiceName, AirStreamGatewayServiceConstants.ServiceVersion);
+            gateway.Listen(new IPEndPoint(IPAddress.Loopback, farm.Gateway.Port));
+            Console.WriteLine("{0} listening on 127.0.0.1:{1}", farm.Gateway.Name, farm.Gateway.Port);
             Console.WriteLine("Ready");
 
             Thread.Sleep(Timeout.Infinite);

@@ -28,6 +28,9 @@ namespace DeviceConnectServer
             gateway.AddService<IAirStreamGatewayService, GatewayService>(AirStreamGatewayServiceConstants.ServiceName, AirStreamGatewayServiceConstants.ServiceVersion);
             gateway.Listen(new IPEndPoint(IPAddress.Loopback, farm.Gateway.Port));
             Console.WriteLine("{0} listening on 127.0.0.1:{1}", farm.Gateway.Name, farm.Gateway.Port);
+            new WebServer(farm).Start();
+            Console.WriteLine("Web server listening on 127.0.0.1:{0}", farm.WebPort);
+
             Console.WriteLine("Ready");
 
             Thread.Sleep(Timeout.Infinite);

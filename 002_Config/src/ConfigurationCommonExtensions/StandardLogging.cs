@@ -120,7 +120,7 @@ namespace BeldaRen.AirStream.Configuration
 		public static AsyncTargetWrapper GetFileTarget(ILoggingOptions options, string filename, int? maxArchives = null,
 			int? archiveAboveSize = null, string layout = null)
 		{
-			var logBasePath = options.GetLogFileBasePath(filename);
+			var logBasePath = Path.GetFullPath(options.GetLogFileBasePath(filename));
 			var fileTarget = new FileTarget
 			{
 				FileName = logBasePath + ".log",

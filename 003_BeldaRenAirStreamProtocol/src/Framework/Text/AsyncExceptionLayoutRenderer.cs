@@ -15,10 +15,16 @@ namespace BeldaRen.AirStream.Framework.Text
     [LayoutRenderer("async-exception-formatter")]
     public class AsyncExceptionLayoutRenderer : LayoutRenderer
     {
+        public enum ExceptionFormat
+        {
+            ToString,
+            Message
+        }
+
         /// <summary>
         /// Gets or sets the format: ToString renders each exception whole, Message only its type and message.
         /// </summary>
-        public string Format { get; set; } = "ToString";
+        public ExceptionFormat Format { get; set; }
 
         public static void Register()
         {
@@ -42,7 +48,7 @@ namespace BeldaRen.AirStream.Framework.Text
                 }
 
                 var exception = exceptions[i];
-                builder.Append(string.Equals(Format, "ToString", StringComparison.OrdinalIgnoreCase)
+                builder.Append(Format == ExceptionFormat.ToString
                     ? exception.ToString()
                     : exception.GetType().FullName + ": " + exception.Message);
             }

@@ -42,6 +42,7 @@ namespace DeviceConnect.Tests
         {
             _server.Kill();
             _server.WaitForExit();
+            Process.Start("pkill", "-f DeviceConnectServer-chromium").WaitForExit();
         }
 
         /// <summary>

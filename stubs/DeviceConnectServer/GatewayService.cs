@@ -5,7 +5,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
+using BeldaRen.AirStream.Framework.Async.IO;
 using BeldaRen.AirStream.Framework.Collections;
 using BeldaRen.AirStream.Gateway.Protocol;
 using BeldaRen.AirStream.Hub.Protocol;
@@ -62,15 +64,18 @@ namespace DeviceConnectServer
         public void Connect(int connectionId, string target, string sinkServiceName)
         {
             var sink = this.GetSink(sinkServiceName);
-            var separator = target.LastIndexOf(':');
-            var vendorId = separator < 0 ? target : target.Remove(separator);
+            var slash = target.IndexOf('/');
+            var resource = slash < 0 ? null : target.Substring(slash + 1);
+            var endPoint = slash < 0 ? target : target.Remove(slash);
+            var separator = endPoint.LastIndexOf(':');
+            var vendorId = separator < 0 ? endPoint : endPoint.Remove(separator);
             int port;
 
             Task.Run(async () =>
             {
                 var device = this.AdmittedDevice(vendorId);
 
-                if (device == null || !int.TryParse(target.Substring(separator + 1), out port))
+                if (device == null || !int.TryParse(endPoint.Substring(separator + 1), out port))
                 {
                     (await sink).OnConnectionFailed(connectionId, $"No ticket admits this connection to {target}.", ConnectionFailureCode.InvalidTarget);
                     return;
@@ -80,7 +85,13 @@ namespace DeviceConnectServer
 
                 try
                 {
-                    await tunnel.Client.ConnectAsync(device.Address, this.DevicePort(device, port));
+                    var (address, devicePort) = this.DeviceEndPoint(device, port);
+                    await tunnel.Client.ConnectAsync(address, devicePort);
+
+                    if (resource != null)
+                    {
+                        await IOSWebDebuggingProtocolClient.WriteMessage(tunnel.Client.GetStream(), resource, CancellationToken.None);
+                    }
                 }
                 catch (Exception ex)
                 {

@@ -190,14 +190,14 @@ namespace BeldaRen.AirStream.Configuration
 				else if (property.PropertyType == typeof (int) || property.PropertyType == typeof (int?))
 				{
 					int value;
-					if (!GetInt (setting, property, out value) || value == (int)property.GetValue (null))
+					if (!GetInt (setting, null, out value) || value == (int)property.GetValue (null))
 						continue;
 					property.SetValue (null, value);
 				}
 				else if (property.PropertyType == typeof (long) || property.PropertyType == typeof (long?))
 				{
 					long value;
-					if (!GetLong (setting, property, out value) || value == (long)property.GetValue (null))
+					if (!GetLong (setting, null, out value) || value == (long)property.GetValue (null))
 						continue;
 					property.SetValue (null, value);
 				}

@@ -76,21 +76,28 @@ namespace DeviceConnect.Tests
 
     public class AirStreamPeerTests : IDisposable
     {
-        private readonly AirStreamPeer _server = new AirStreamPeer(new AirStreamPeerConfiguration());
+        private AirStreamPeer _server;
         private readonly AirStreamPeer _client = new AirStreamPeer(new AirStreamPeerConfiguration());
         private readonly IAirStreamRemotePeer _remote;
+        private readonly int _port;
 
         public AirStreamPeerTests()
         {
             var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            _port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
 
-            _server.AddService<ITestService, TestService>("test.service", 2);
-            _server.Listen(new IPEndPoint(IPAddress.Loopback, port));
+            this.StartServer();
             _client.AddService<ITestCallback, TestCallback>("test.callback");
-            _remote = _client.Connect("127.0.0.1", port, "test").Result;
+            _remote = _client.Connect("127.0.0.1", _port, "test").Result;
+        }
+
+        private void StartServer()
+        {
+            _server = new AirStreamPeer(new AirStreamPeerConfiguration());
+            _server.AddService<ITestService, TestService>("test.service", 2);
+            _server.Listen(new IPEndPoint(IPAddress.Loopback, _port));
         }
 
         public void Dispose()
@@ -138,6 +145,26 @@ namespace DeviceConnect.Tests
         {
             var service = await _remote.GetService<ITestService>("test.service", 1);
             Assert.Equal("HELLO", await service.CallBack("hello"));
+        }
+
+        [Fact]
+        public async Task AutoConnectServiceConnectsAgainAfterTheConnectionIsLost()
+        {
+            var disconnected = new TaskCompletionSource<bool>();
+            _remote.Disconnected += (sender, e) => disconnected.TrySetResult(true);
+            var auto = new AutoConnectService<ITestService>(_client, "127.0.0.1", _port, "test.service");
+            var first = auto.GetService();
+            Assert.Same(first, auto.GetService());
+
+            _server.Dispose();
+            await disconnected.Task;
+            Assert.False(_remote.IsConnected);
+            this.StartServer();
+            await Task.Delay(200);
+
+            var second = auto.GetService();
+            Assert.NotSame(first, second);
+            Assert.Equal("AGAIN", await second.CallBack("again"));
         }
 
         [Fact]

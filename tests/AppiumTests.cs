@@ -17,12 +17,6 @@ namespace DeviceConnect.Tests
 
         private readonly string _id = "a" + Guid.NewGuid().ToString("N").Substring(0, 8);
 
-        private static string OutputPath(string output)
-        {
-            var line = output.Split('\n').First(l => l.Contains("Output path: "));
-            return Path.Combine(Cli.Home, line.Substring(line.IndexOf("Output path: ") + 13).Trim());
-        }
-
         private string RunConfig(string json)
         {
             File.WriteAllText(Path.Combine(Cli.Home, _id + ".json"), json.Replace('\'', '"'));
@@ -39,7 +33,7 @@ namespace DeviceConnect.Tests
             Assert.Contains(" android-chrome[013ffc499c3f6f1e][0] passed", output);
             Assert.DoesNotContain("✗", output);
             Assert.Contains("\"android-chrome\": {", output);
-            var log = File.ReadAllText(Path.Combine(OutputPath(output), "SelfTest.log"));
+            var log = File.ReadAllText(Path.Combine(Cli.OutputPath(output), "SelfTest.log"));
             Assert.Contains("All tests have completed.", log);
         }
 
@@ -55,7 +49,7 @@ namespace DeviceConnect.Tests
 
             Assert.Equal(6, output.Split('\n').Count(l => l.StartsWith("✓ ") && l.Contains(" passed")));
             Assert.DoesNotContain("✗", output);
-            var png = File.ReadAllBytes(Path.Combine(OutputPath(output), "Settings.png"));
+            var png = File.ReadAllBytes(Path.Combine(Cli.OutputPath(output), "Settings.png"));
             Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, png.Take(4));
         }
 
@@ -72,12 +66,12 @@ namespace DeviceConnect.Tests
             Assert.Contains("android-native[emulator-5554][0] failed: The test was canceled because all tests were aborted.", output);
             Assert.Contains("Test execution aborted due to failed test run.", output);
 
-            var captures = Directory.GetDirectories(OutputPath(output)).Select(Path.GetFileName).OrderBy(d => d).ToArray();
+            var captures = Directory.GetDirectories(Cli.OutputPath(output)).Select(Path.GetFileName).OrderBy(d => d).ToArray();
             Assert.StartsWith("Logs-0001-Before-", captures[0]);
             Assert.StartsWith("Logs-0002-After-", captures[1]);
-            var appiumLog = File.ReadAllText(Path.Combine(OutputPath(output), captures[1], "emulator-5554-appium.log"));
+            var appiumLog = File.ReadAllText(Path.Combine(Cli.OutputPath(output), captures[1], "emulator-5554-appium.log"));
             Assert.Contains("[HTTP] --> POST /session", appiumLog);
-            Assert.Contains("Connected: Device connected", File.ReadAllText(Path.Combine(OutputPath(output), captures[1], "emulator-5554.log")));
+            Assert.Contains("Connected: Device connected", File.ReadAllText(Path.Combine(Cli.OutputPath(output), captures[1], "emulator-5554.log")));
         }
 
         [Fact]

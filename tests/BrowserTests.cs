@@ -60,8 +60,7 @@ namespace DeviceConnect.Tests
 
         private string Log(string output)
         {
-            var line = output.Split('\n').First(l => l.Contains("Output path: "));
-            return File.ReadAllText(Path.Combine(Cli.Home, line.Substring(line.IndexOf("Output path: ") + 13).Trim(), "SelfTest.log"));
+            return File.ReadAllText(Path.Combine(Cli.OutputPath(output), "SelfTest.log"));
         }
 
         [Theory]

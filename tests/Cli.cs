@@ -46,6 +46,15 @@ namespace DeviceConnect.Tests
             }
         }
 
+        /// <summary>
+        /// Gets the folder that a self-test printed as its output path.
+        /// </summary>
+        public static string OutputPath(string output)
+        {
+            var line = output.Split('\n').First(l => l.Contains("Output path: "));
+            return Path.Combine(Home, line.Substring(line.IndexOf("Output path: ") + 13).Trim());
+        }
+
         private static string Quote(IEnumerable<string> args)
         {
             return string.Join(" ", args.Select(a => "\"" + a.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\""));

@@ -194,15 +194,18 @@ namespace BeldaRen.AirStream.Protocol
             internal IServiceObjectContext Context;
             internal ServiceObjectFactory Factory;
 
-            private static readonly ConcurrentDictionary<MethodInfo, Tuple<SlotAttribute, Type, Type, MethodInfo>> _methods =
-                new ConcurrentDictionary<MethodInfo, Tuple<SlotAttribute, Type, Type, MethodInfo>>();
+            /// <summary>
+            /// For each method: its slot, the IResult type of its answer, and the cast of the answer to its task type.
+            /// </summary>
+            private static readonly ConcurrentDictionary<MethodInfo, Tuple<SlotAttribute, Type, MethodInfo>> _methods =
+                new ConcurrentDictionary<MethodInfo, Tuple<SlotAttribute, Type, MethodInfo>>();
 
             protected override object Invoke(MethodInfo targetMethod, object[] args)
             {
                 var call = _methods.GetOrAdd(targetMethod, m =>
                 {
                     var valueType = m.ReturnType.IsGenericType ? m.ReturnType.GetGenericArguments()[0] : typeof(INull);
-                    return Tuple.Create(m.GetCustomAttribute<SlotAttribute>(), valueType, typeof(IResult<>).MakeGenericType(valueType),
+                    return Tuple.Create(m.GetCustomAttribute<SlotAttribute>(), typeof(IResult<>).MakeGenericType(valueType),
                         typeof(ServiceProxy).GetMethod(nameof(Cast), BindingFlags.NonPublic | BindingFlags.Static).MakeGenericMethod(valueType));
                 });
                 var slot = call.Item1;
@@ -213,7 +216,7 @@ namespace BeldaRen.AirStream.Protocol
                 }
 
                 var returnType = targetMethod.ReturnType;
-                var resultType = call.Item3;
+                var resultType = call.Item2;
                 TaskCompletionSource<object> completion = null;
                 var responseChannel = 0;
 
@@ -291,7 +294,7 @@ namespace BeldaRen.AirStream.Protocol
                     return completion.Task;
                 }
 
-                return call.Item4.Invoke(null, new object[] { completion.Task });
+                return call.Item3.Invoke(null, new object[] { completion.Task });
             }
 
             private static async Task<T> Cast<T>(Task<object> task)

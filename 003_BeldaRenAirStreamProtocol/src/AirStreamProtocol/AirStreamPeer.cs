@@ -310,7 +310,8 @@ namespace BeldaRen.AirStream.Protocol
             {
                 lock (_typeIds)
                 {
-                    isNew = !_typeIds.TryGetValue(interfaceId, out var typeId);
+                    int typeId;
+                    isNew = !_typeIds.TryGetValue(interfaceId, out typeId);
 
                     if (isNew)
                     {
@@ -326,7 +327,8 @@ namespace BeldaRen.AirStream.Protocol
             {
                 lock (_interfaceIds)
                 {
-                    return _interfaceIds.TryGetValue(typeId, out var interfaceId) ? interfaceId : Guid.Empty;
+                    Guid interfaceId;
+                    return _interfaceIds.TryGetValue(typeId, out interfaceId) ? interfaceId : Guid.Empty;
                 }
             }
 

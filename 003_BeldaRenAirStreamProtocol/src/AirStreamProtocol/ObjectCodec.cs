@@ -258,7 +258,11 @@ namespace BeldaRen.AirStream.Protocol
             var slots = GetSlotProperties(type);
             var setters = _setters.GetOrAdd(Tuple.Create(value.GetType(), type), t => slots.ToDictionary(p => p.Key, p => t.Item1.GetProperty(p.Value.Name)));
 
-            ReadFields(reader, field => slots.TryGetValue(field, out var property) ? property.PropertyType : null,
+            ReadFields(reader, field =>
+                {
+                    PropertyInfo property;
+                    return slots.TryGetValue(field, out property) ? property.PropertyType : null;
+                },
                 (field, fieldValue) => setters[field].SetValue(value, fieldValue), factory);
 
             return value;
@@ -271,7 +275,8 @@ namespace BeldaRen.AirStream.Protocol
                 return declared;
             }
 
-            return _interfaces.Value.TryGetValue(id, out var type) && declared.IsAssignableFrom(type) ? type : declared;
+            Type type;
+            return _interfaces.Value.TryGetValue(id, out type) && declared.IsAssignableFrom(type) ? type : declared;
         }
 
         private static Type FindDataInterface(Tuple<Type, Type> types)

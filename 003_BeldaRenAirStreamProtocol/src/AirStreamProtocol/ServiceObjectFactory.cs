@@ -78,7 +78,9 @@ namespace BeldaRen.AirStream.Protocol
 
                 try
                 {
-                    if (!methods.TryGetValue(key, out var method))
+                    MethodInfo method;
+
+                    if (!methods.TryGetValue(key, out method))
                     {
                         throw new AirStreamPeerException("Method " + key.Item2 + " of interface " + key.Item1 + " is not implemented by " + type.Name + ".");
                     }

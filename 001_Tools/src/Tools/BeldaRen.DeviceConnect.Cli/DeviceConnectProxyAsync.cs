@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using BeldaRen.AirStream.Framework.Async.Diagnostics;
 using BeldaRen.AirStream.Framework.Collections;
+using BeldaRen.AirStream.Framework.Threading;
 using BeldaRen.AirStream.Gateway.Protocol;
 using BeldaRen.AirStream.Hub.Protocol;
 using BeldaRen.AirStream.Protocol;
@@ -116,7 +117,7 @@ namespace BeldaRen.DeviceConnect.Cli
                         return;
                     }
 
-                    _ = this.Carry(client, target);
+                    this.Carry(client, target).Forget();
                 }
             });
 
@@ -167,7 +168,8 @@ namespace BeldaRen.DeviceConnect.Cli
         {
             lock (_tunnels)
             {
-                _tunnels.TryGetValue(connectionId, out var tunnel);
+                Tunnel tunnel;
+                _tunnels.TryGetValue(connectionId, out tunnel);
                 return tunnel;
             }
         }

@@ -10,7 +10,9 @@ namespace BeldaRen.AirStream.Framework.Collections
         public static TValue Activate<TKey, TValue>(this Dictionary<TKey, TValue> dictionary, TKey key)
             where TValue : new()
         {
-            if (!dictionary.TryGetValue(key, out var value))
+            TValue value;
+
+            if (!dictionary.TryGetValue(key, out value))
             {
                 value = new TValue();
                 dictionary[key] = value;

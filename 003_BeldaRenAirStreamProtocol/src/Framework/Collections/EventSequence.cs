@@ -17,8 +17,9 @@ namespace BeldaRen.AirStream.Framework.Collections
             lock (_pending)
             {
                 _pending[sequenceNumber] = action;
+                Action ready;
 
-                while (_pending.TryGetValue(_next, out var ready))
+                while (_pending.TryGetValue(_next, out ready))
                 {
                     _pending.Remove(_next);
                     _next++;

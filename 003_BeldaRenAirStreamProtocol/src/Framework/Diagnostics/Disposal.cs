@@ -68,7 +68,8 @@ namespace BeldaRen.AirStream.Framework.Diagnostics
             lock (_counts)
             {
                 var name = disposed.GetType().FullName;
-                _counts.TryGetValue(name, out var count);
+                int count;
+                _counts.TryGetValue(name, out count);
                 _counts[name] = count + 1;
             }
         }

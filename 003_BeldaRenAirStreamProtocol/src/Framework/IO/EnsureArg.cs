@@ -14,7 +14,9 @@ namespace BeldaRen.AirStream.Framework.IO
                 throw new ArgumentNullException(paramName);
             }
 
-            if (value is string s && s.Length == 0)
+            var s = value as string;
+
+            if (s != null && s.Length == 0)
             {
                 throw new ArgumentException("Value cannot be empty.", paramName);
             }

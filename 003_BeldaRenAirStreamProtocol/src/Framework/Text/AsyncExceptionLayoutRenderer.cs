@@ -56,7 +56,9 @@ namespace BeldaRen.AirStream.Framework.Text
 
         private static System.Collections.Generic.IEnumerable<Exception> Unwrap(Exception exception)
         {
-            if (exception is AggregateException aggregate)
+            var aggregate = exception as AggregateException;
+
+            if (aggregate != null)
             {
                 return aggregate.Flatten().InnerExceptions.SelectMany(Unwrap);
             }

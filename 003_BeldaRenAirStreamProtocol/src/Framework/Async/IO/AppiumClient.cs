@@ -186,13 +186,16 @@ namespace BeldaRen.AirStream.Framework.Async.IO
             }
 
             var value = answer["value"];
+            var error = value as JObject;
 
-            if (value is JObject error && error["error"] != null)
+            if (error != null && error["error"] != null)
             {
                 throw new Exception($"{error["error"]}: {error["message"]}");
             }
 
-            return answer["sessionId"] != null && value is JObject session && session["sessionId"] == null
+            var session = value as JObject;
+
+            return answer["sessionId"] != null && session != null && session["sessionId"] == null
                 ? new JObject(session.Properties()) { ["sessionId"] = answer["sessionId"] }
                 : value;
         }

@@ -6,6 +6,7 @@ using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using BeldaRen.AirStream.Framework.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -48,12 +49,13 @@ namespace BeldaRen.AirStream.Framework.Async.IO
             try
             {
                 string message;
+                TaskCompletionSource<JObject> completion;
 
                 while ((message = await this.ReceiveAsync(CancellationToken.None).ConfigureAwait(false)) != null)
                 {
                     var answer = JObject.Parse(message);
 
-                    if (answer["id"] != null && _pending.TryRemove((int)answer["id"], out var completion))
+                    if (answer["id"] != null && _pending.TryRemove((int)answer["id"], out completion))
                     {
                         completion.TrySetResult(answer);
                     }
@@ -66,7 +68,9 @@ namespace BeldaRen.AirStream.Framework.Async.IO
 
             foreach (var id in _pending.Keys)
             {
-                if (_pending.TryRemove(id, out var completion))
+                TaskCompletionSource<JObject> completion;
+
+                if (_pending.TryRemove(id, out completion))
                 {
                     completion.TrySetException(end);
                 }
@@ -142,7 +146,7 @@ namespace BeldaRen.AirStream.Framework.Async.IO
         public async Task Connect(string webSocketUrl, CancellationToken cancel)
         {
             await _socket.ConnectAsync(new Uri(webSocketUrl), cancel).ConfigureAwait(false);
-            _ = this.ReceiveAnswers();
+            this.ReceiveAnswers().Forget();
         }
 
         protected override async Task SendAsync(string message, CancellationToken cancel)
@@ -235,7 +239,7 @@ namespace BeldaRen.AirStream.Framework.Async.IO
         public async Task Connect(string host, int port, CancellationToken cancel)
         {
             await _client.ConnectAsync(host, port).ConfigureAwait(false);
-            _ = this.ReceiveAnswers();
+            this.ReceiveAnswers().Forget();
         }
 
         public static async Task WriteMessage(Stream stream, string message, CancellationToken cancel)

@@ -166,8 +166,13 @@ namespace BeldaRen.AirStream.Framework.Protocol.Cpp
                 .OrderBy(m => m.Slot)
                 .ToArray();
             this.UsedTypes = type.GetMembers()
-                .SelectMany(m => m is PropertyInfo p ? new[] { p.PropertyType }
-                    : m is MethodInfo method ? method.GetParameters().Select(a => a.ParameterType).Concat(new[] { method.ReturnType }) : new Type[0])
+                .SelectMany(m =>
+                {
+                    var property = m as PropertyInfo;
+                    var method = m as MethodInfo;
+                    return property != null ? new[] { property.PropertyType }
+                        : method != null ? method.GetParameters().Select(a => a.ParameterType).Concat(new[] { method.ReturnType }) : new Type[0];
+                })
                 .SelectMany(MetaModule.Parts)
                 .Where(t => t.IsInterface || t.IsEnum)
                 .ToArray();
@@ -191,7 +196,9 @@ namespace BeldaRen.AirStream.Framework.Protocol.Cpp
             this.Name = member.Name;
             this.Slot = member.GetCustomAttribute<SlotAttribute>().Slot;
 
-            if (member is PropertyInfo property)
+            var property = member as PropertyInfo;
+
+            if (property != null)
             {
                 this.Type = MetaModule.TypeName(property.PropertyType);
             }

@@ -20,6 +20,7 @@ using BeldaRen.AirStream.Protocol;
 using Newtonsoft.Json;
 using NodaTime;
 using NodaTime.TimeZones;
+using Nen;
 using Nen.Collections;
 using Nen.Reflection;
 using BeldaRen.AirStream.Framework.IO;

@@ -2083,7 +2083,7 @@ namespace BeldaRen.DeviceConnect.Cli
 				if (zone == null)
 					throw new NullReferenceException("Unable to find timezone '" + t + "'");
 				return zone;
-			}).Distinct().ToArray();
+			}).GroupBy(t => t.Id).Select(t => t.First()).ToArray();
 
 			return new Dictionary<string, string[]>
 			{

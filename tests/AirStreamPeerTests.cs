@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Runtime.InteropServices;
@@ -157,12 +158,18 @@ namespace DeviceConnect.Tests
             Assert.Same(first, auto.GetService());
 
             _server.Dispose();
-            await disconnected.Task;
+            Assert.Same(disconnected.Task, await Task.WhenAny(disconnected.Task, Task.Delay(TimeSpan.FromSeconds(10))));
             Assert.False(_remote.IsConnected);
             this.StartServer();
-            await Task.Delay(200);
 
+            // The service is bound again once its own connection is seen to be lost.
             var second = auto.GetService();
+
+            for (var waited = Stopwatch.StartNew(); second == first && waited.Elapsed < TimeSpan.FromSeconds(10); second = auto.GetService())
+            {
+                await Task.Delay(20);
+            }
+
             Assert.NotSame(first, second);
             Assert.Equal("AGAIN", await second.CallBack("again"));
         }

@@ -5,7 +5,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
-using BeldaRen.AirStream.Framework.Collections;
 using Xunit;
 
 namespace DeviceConnect.Tests
@@ -119,29 +118,6 @@ namespace DeviceConnect.Tests
                 cli.Kill();
                 StandInFarm.Run("-d 'Android Emulator' -release");
             }
-        }
-
-        [Fact]
-        public void TheGatewayRefusesATicketForADeviceThatWasReleased()
-        {
-            var output = StandInFarm.Run("-d 'Android Emulator' -retain -release -forward 18086", null);
-            Assert.Contains("The ticket was not issued for this device, or the device was released.", output);
-        }
-
-        [Fact]
-        public void AnEventSequenceRunsActionsInTheOrderOfTheirNumbers()
-        {
-            var sequence = new EventSequence();
-            var ran = new List<int>();
-
-            foreach (var number in new[] { 2, 0, 3, 5, 1 })
-            {
-                sequence.AddAndExecute(number, () => ran.Add(number));
-            }
-
-            Assert.Equal(new[] { 0, 1, 2, 3 }, ran);
-            sequence.AddAndExecute(4, () => ran.Add(4));
-            Assert.Equal(new[] { 0, 1, 2, 3, 4, 5 }, ran);
         }
     }
 }

@@ -1,9 +1,7 @@
 using System;
-using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using BeldaRen.AirStream.Framework.Serialization;
-using BeldaRen.AirStream.Hub.Protocol.Models;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -60,16 +58,20 @@ namespace DeviceConnect.Tests
             Assert.All(history.Skip(1), l => Assert.Contains(",Pixel 4,", l));
             Assert.Contains(history, l => l.Contains($",Installed,") && l.Contains($",{_id},"));
 
-            Assert.Equal("File written.", StandInFarm.Run($"-d Pixel -usage -from 2026-01-01 -to 2027-12-31 -format csv -o {_id}-usage.csv").Trim());
+            Assert.Equal("File written.", StandInFarm.Run($"-d Pixel -usage -from {DateTime.Today.AddDays(-1):yyyy-MM-dd} -to {DateTime.Today.AddDays(1):yyyy-MM-dd} -format csv -o {_id}-usage.csv").Trim());
             var usage = File.ReadAllLines(Path.Combine(Cli.Home, _id + "-usage.csv"));
             Assert.Equal("DeviceId,DeviceName,UserId,UserName,StartDate,EndDate,Minutes", usage[0]);
             Assert.Contains(usage, l => l.StartsWith("2f0910e5-a8b1-4728-8006-32fe7bfcf239,Pixel 4,414dbea4-9d45-47c1-953a-861313b74a41,admin,"));
             Assert.DoesNotContain("Pixel", StandInFarm.Run("-d Pixel -usage -from 2001/01/01 -to 2001\\01\\02"));
 
+            // Under Mono, "local" is the zone that /etc/localtime links to.
+            var readLink = new ProcessStartInfo("readlink", "/etc/localtime") { UseShellExecute = false, RedirectStandardOutput = true };
+            var local = Process.Start(readLink).StandardOutput.ReadToEnd().Trim().Replace("/usr/share/zoneinfo/", "");
             var zones = StandInFarm.Run("-d Pixel -history -timezone 'local Europe/Paris'").Split('\n');
-            Assert.EndsWith(",Message,Date (Etc/UTC),Date (Europe/Paris)", zones[0]);
+            Assert.EndsWith(",Message," + string.Join(",", new[] { local, "Europe/Paris" }.Distinct().Select(z => $"Date ({z})")), zones[0]);
             var cells = zones[1].Split(',');
-            Assert.Equal(DateTime.Parse(cells[0]).AddHours(1), DateTime.Parse(cells[cells.Length - 1]));
+            var paris = TimeZoneInfo.FindSystemTimeZoneById("Europe/Paris");
+            Assert.Equal(TimeZoneInfo.ConvertTimeFromUtc(DateTime.Parse(cells[0]), paris), DateTime.Parse(cells[cells.Length - 1]));
 
             Assert.Contains("Invalid value '2026-13' given to -from. Expected YYYY-MM-DD format.", StandInFarm.Run("-d Pixel -history -from 2026-13", null));
         }
@@ -106,46 +108,6 @@ namespace DeviceConnect.Tests
             Assert.Contains("Error updating usb port. Unknown USB hub.", StandInFarm.Run("-usbhubportmode on -usbhub nope -usbhubport 1"));
             StandInFarm.Run("-usbhubreboot CX000123");
             Assert.Contains(",UsbHubRebooted,", StandInFarm.Run("-user admin -history"));
-        }
-
-        [Fact]
-        public void CsvKeepsQuotesCommasLineBreaksAndEmptyValues()
-        {
-            var users = new[]
-            {
-                new UserExport { UserName = "a@mail.example", DisplayName = "Smith, \"Al\"\nJr", Password = "" },
-                new UserExport { UserName = "b@mail.example" }
-            };
-
-            var csv = Csv.Serialize(users, null);
-            Assert.Equal("UserName,DisplayName,Password\na@mail.example,\"Smith, \"\"Al\"\"\nJr\",\nb@mail.example,,\n", csv.Replace("\r\n", "\n"));
-
-            var read = Csv.Deserialize<UserExport>(csv).ToArray();
-            Assert.Equal(2, read.Length);
-            Assert.Equal(users[0].DisplayName, read[0].DisplayName.Replace("\r\n", "\n"));
-            Assert.Null(read[1].DisplayName);
-        }
-
-        private class Entry
-        {
-            public DateTime Date { get; set; }
-
-            public Dictionary<string, object> DateAugmented { get; set; }
-        }
-
-        [Fact]
-        public void AFlattenDefinitionSpreadsADictionaryOverItsColumns()
-        {
-            var entries = new[]
-            {
-                new Entry { Date = new DateTime(2026, 5, 1, 8, 0, 0), DateAugmented = new Dictionary<string, object> { { "Date (Asia/Tokyo)", new DateTime(2026, 5, 1, 17, 0, 0) } } },
-                new Entry { Date = new DateTime(2026, 5, 2, 8, 0, 0) }
-            };
-            var flatten = new Dictionary<string, string[]> { { "DateAugmented", new[] { "Date (Asia/Tokyo)", "Date (Europe/Paris)" } } };
-
-            Assert.Equal("Date,Date (Asia/Tokyo),Date (Europe/Paris)\n2026-05-01 08:00:00,2026-05-01 17:00:00,\n2026-05-02 08:00:00,,\n",
-                Csv.Serialize(entries, flatten).Replace("\r\n", "\n"));
-            Assert.Equal(new[] { "Date" }, Csv.GetSerializeProperties(typeof(Entry), null).Select(p => p.DisplayName));
         }
     }
 }

@@ -40,9 +40,9 @@ namespace DeviceConnect.Tests
 
         public void Dispose()
         {
+            Process.Start("pkill", "-P " + _server.Id).WaitForExit();
             _server.Kill();
             _server.WaitForExit();
-            Process.Start("pkill", "-f DeviceConnectServer-chromium").WaitForExit();
         }
 
         /// <summary>

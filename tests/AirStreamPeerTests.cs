@@ -39,6 +39,9 @@ namespace DeviceConnect.Tests
 
         [Slot(2)]
         Task<string> CallBack(string text);
+
+        [Slot(3)]
+        Task<decimal> Price();
     }
 
     [Guid("6E1B7E0A-3C0E-4D43-9F5C-2D1B6A1C7A03")]
@@ -68,6 +71,8 @@ namespace DeviceConnect.Tests
             var callback = await caller.GetService<ITestCallback>("test.callback");
             return await callback.Upper(text);
         }
+
+        public Task<decimal> Price() => Task.FromResult(1.5m);
     }
 
     public class TestCallback : ITestCallback
@@ -139,6 +144,16 @@ namespace DeviceConnect.Tests
             var ex = await Assert.ThrowsAsync<AirStreamPeerException>(() => service.Fail("no such device"));
             Assert.Equal("no such device", ex.Message);
             Assert.Equal(typeof(InvalidOperationException).FullName, ex.FaultDescription.OriginalExceptionType);
+        }
+
+        [Fact]
+        public async Task AResultThatCannotBeSentIsAnsweredWithItsFault()
+        {
+            var service = await _remote.GetService<ITestService>("test.service");
+            var price = service.Price();
+            Assert.Same(price, await Task.WhenAny(price, Task.Delay(TimeSpan.FromSeconds(10))));
+            var ex = await Assert.ThrowsAsync<AirStreamPeerException>(() => price);
+            Assert.Equal("Type System.Decimal cannot be sent.", ex.Message);
         }
 
         [Fact]

@@ -1,9 +1,17 @@
 using System.Linq;
+using BeldaRen.AirStream.Framework.Protocol.Cpp;
+using BeldaRen.AirStream.Hub.Protocol;
+using BeldaRen.AirStream.Protocol;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace DeviceConnect.Tests
 {
+    [ClientDependency(ClientDependency.Mobile)]
+    public interface ITestNameResult : IOperationResult<string>
+    {
+    }
+
     public class AsidlTests
     {
         [Fact]
@@ -32,6 +40,15 @@ namespace DeviceConnect.Tests
             Assert.Equal(3, (int)module["Enums"].Single(e => (string)e["Name"] == "DeviceOperatingSystem")["Values"]["Android"]);
 
             Assert.DoesNotContain("AirStreamDeviceInformationFields", output);
+        }
+
+        [Fact]
+        public void AConstructedBaseInterfaceIsDescribedByItsDefinition()
+        {
+            var module = new MetaModule(new[] { typeof(ITestNameResult).Assembly, typeof(IOperationResult<>).Assembly }, ClientDependency.Mobile);
+
+            Assert.Contains("BeldaRen.AirStream.Hub.Protocol.IOperationResult<System.String>", module.Interfaces.Single(i => i.Name == "ITestNameResult").BaseInterfaces);
+            Assert.DoesNotContain(module.Interfaces, i => i.Name.Contains("`"));
         }
     }
 }

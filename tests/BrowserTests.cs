@@ -2,9 +2,11 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.Serialization;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using BeldaRen.AirStream.Framework.Async.IO;
 using BeldaRen.DeviceConnect.Cli;
@@ -118,6 +120,30 @@ namespace DeviceConnect.Tests
             File.WriteAllText(Path.Combine(Cli.Home, _id + ".json"), "{ \"name\": \"from-file\", \"errorMode\": \"StopAll\" }");
             config = NativeBrowserSelfTestConfiguration.Parse("config=" + Path.Combine(Cli.Home, _id + ".json"));
             Assert.Equal(("from-file", NativeBrowserSelfTestErrorMode.StopAll, 1), (config.Name, config.ErrorMode, config.Iterations));
+        }
+
+        [Fact]
+        public async Task ACommandAfterTheAnswersEndedFailsAsTheWaitingOnesDid()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+
+            using (var client = new IOSWebDebuggingProtocolClient(new IOSWebViewDebugProcessId(0, IOSWebViewKind.WKWebViewNative, 0)))
+            {
+                await client.Connect("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, CancellationToken.None);
+                using (var inspector = await listener.AcceptTcpClientAsync())
+                {
+                    var waiting = client.Command("Runtime.enable", null, CancellationToken.None);
+                    await IOSWebDebuggingProtocolClient.WriteMessage(inspector.GetStream(), "not a message", CancellationToken.None);
+                    await Assert.ThrowsAnyAsync<Newtonsoft.Json.JsonException>(() => waiting);
+
+                    var later = client.Command("Runtime.enable", null, CancellationToken.None);
+                    Assert.Same(later, await Task.WhenAny(later, Task.Delay(TimeSpan.FromSeconds(10))));
+                    await Assert.ThrowsAnyAsync<Newtonsoft.Json.JsonException>(() => later);
+                }
+            }
+
+            listener.Stop();
         }
 
         [Fact]

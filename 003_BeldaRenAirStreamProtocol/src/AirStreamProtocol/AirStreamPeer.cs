@@ -391,9 +391,9 @@ namespace BeldaRen.AirStream.Protocol
 
                     while (await this.ReadExactly(header).ConfigureAwait(false))
                     {
-                        var body = new byte[BitConverter.ToInt32(header, 0)];
+                        var body = await this.ReadMessage(BitConverter.ToInt32(header, 0)).ConfigureAwait(false);
 
-                        if (!await this.ReadExactly(body).ConfigureAwait(false))
+                        if (body == null)
                         {
                             break;
                         }
@@ -426,6 +426,35 @@ namespace BeldaRen.AirStream.Protocol
                 }
 
                 return true;
+            }
+
+            /// <summary>
+            /// Reads a message of the length that its header gives, or null at the end of the stream; the buffer grows
+            /// with the bytes that arrive, not with the length that the header claims.
+            /// </summary>
+            private async Task<byte[]> ReadMessage(int length)
+            {
+                var body = new byte[Math.Min(length, 0x10000)];
+                var offset = 0;
+
+                while (offset < length)
+                {
+                    if (offset == body.Length)
+                    {
+                        Array.Resize(ref body, (int)Math.Min(length, 2L * body.Length));
+                    }
+
+                    var read = await _stream.ReadAsync(body, offset, body.Length - offset).ConfigureAwait(false);
+
+                    if (read == 0)
+                    {
+                        return null;
+                    }
+
+                    offset += read;
+                }
+
+                return body;
             }
 
             private void Dispatch(byte[] body)

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
 using System.Threading.Tasks;
+using BeldaRen.AirStream.Framework.Threading;
 
 namespace BeldaRen.AirStream.Protocol
 {
@@ -105,8 +106,11 @@ namespace BeldaRen.AirStream.Protocol
 
                 if (responseChannel != 0)
                 {
+                    // A result that cannot be sent is answered with the fault that stopped it, and no value.
                     task.ContinueWith((t, state) => this.SendResult(t, valueType, (MessageDispatchContinuationState)state),
-                        new MessageDispatchContinuationState(context, responseChannel), TaskContinuationOptions.ExecuteSynchronously);
+                        new MessageDispatchContinuationState(context, responseChannel), TaskContinuationOptions.ExecuteSynchronously)
+                        .ContinueWith((t, state) => this.SendResult(t, typeof(INull), (MessageDispatchContinuationState)state),
+                        new MessageDispatchContinuationState(context, responseChannel), TaskContinuationOptions.OnlyOnFaulted).Forget();
                 }
             };
         }

@@ -32,6 +32,7 @@ namespace BeldaRen.AirStream.Framework.Async.IO
     {
         private readonly ConcurrentDictionary<int, TaskCompletionSource<JObject>> _pending = new ConcurrentDictionary<int, TaskCompletionSource<JObject>>();
         private int _nextId;
+        private volatile Exception _end;
 
         protected abstract Task SendAsync(string message, CancellationToken cancel);
 
@@ -66,6 +67,8 @@ namespace BeldaRen.AirStream.Framework.Async.IO
                 end = ex;
             }
 
+            _end = end;
+
             foreach (var id in _pending.Keys)
             {
                 TaskCompletionSource<JObject> completion;
@@ -81,12 +84,26 @@ namespace BeldaRen.AirStream.Framework.Async.IO
         {
             var id = Interlocked.Increment(ref _nextId);
             var completion = new TaskCompletionSource<JObject>(TaskCreationOptions.RunContinuationsAsynchronously);
+            TaskCompletionSource<JObject> removed;
             _pending[id] = completion;
+
+            // A command issued after the answers ended fails as the commands that were waiting then did.
+            if (_end != null && _pending.TryRemove(id, out removed))
+            {
+                removed.TrySetException(_end);
+            }
 
             using (cancel.Register(() => completion.TrySetCanceled()))
             {
-                await this.SendAsync(new JObject { ["id"] = id, ["method"] = method, ["params"] = parameters ?? new JObject() }.ToString(Formatting.None), cancel).ConfigureAwait(false);
-                return await completion.Task.ConfigureAwait(false);
+                try
+                {
+                    await this.SendAsync(new JObject { ["id"] = id, ["method"] = method, ["params"] = parameters ?? new JObject() }.ToString(Formatting.None), cancel).ConfigureAwait(false);
+                    return await completion.Task.ConfigureAwait(false);
+                }
+                finally
+                {
+                    _pending.TryRemove(id, out removed);
+                }
             }
         }
 
@@ -238,7 +255,11 @@ namespace BeldaRen.AirStream.Framework.Async.IO
 
         public async Task Connect(string host, int port, CancellationToken cancel)
         {
-            await _client.ConnectAsync(host, port).ConfigureAwait(false);
+            using (cancel.Register(() => _client.Close()))
+            {
+                await _client.ConnectAsync(host, port).ConfigureAwait(false);
+            }
+
             this.ReceiveAnswers().Forget();
         }
 

@@ -46,7 +46,7 @@ namespace BeldaRen.AirStream.Framework.Protocol.Cpp
                     this.Interfaces.Add(meta);
 
                     // A type that a member names is described too, unless it is marked for other clients.
-                    foreach (var used in meta.UsedTypes.Concat(type.GetInterfaces()).Where(t => _assemblies.Contains(t.Assembly) && this.TakesIn(t)))
+                    foreach (var used in meta.UsedTypes.Concat(type.GetInterfaces().SelectMany(Parts)).Where(t => _assemblies.Contains(t.Assembly) && this.TakesIn(t)))
                     {
                         pending.Enqueue(used);
                     }

@@ -190,14 +190,14 @@ namespace BeldaRen.AirStream.Configuration
 				else if (property.PropertyType == typeof (int) || property.PropertyType == typeof (int?))
 				{
 					int value;
-					if (!GetInt (setting, null, out value) || value == (int)property.GetValue (null))
+					if (!GetInt (setting, null, out value) || Equals (value, property.GetValue (null)))
 						continue;
 					property.SetValue (null, value);
 				}
 				else if (property.PropertyType == typeof (long) || property.PropertyType == typeof (long?))
 				{
 					long value;
-					if (!GetLong (setting, null, out value) || value == (long)property.GetValue (null))
+					if (!GetLong (setting, null, out value) || Equals (value, property.GetValue (null)))
 						continue;
 					property.SetValue (null, value);
 				}
@@ -207,7 +207,7 @@ namespace BeldaRen.AirStream.Configuration
 					if (!GetInt (setting, null, out value))
 						continue;
 					var ts = TimeSpan.FromMilliseconds (value);
-					if (ts == (TimeSpan)property.GetValue (null))
+					if (Equals (ts, property.GetValue (null)))
 						continue;
 					property.SetValue (null, ts);
 				}

@@ -139,7 +139,7 @@ namespace BeldaRen.AirStream.Configuration
 			_log.Info("Setting emergency trace state {0}", enabled);
 			foreach (var rule in config.LoggingRules)
 			{
-				if (enabled)
+				if (enabled && rule.IsLoggingEnabledForLevel(LogLevel.Debug))
 					rule.EnableLoggingForLevel(LogLevel.Trace);
 				else
 					rule.DisableLoggingForLevel(LogLevel.Trace);

@@ -525,11 +525,19 @@ namespace BeldaRen.DeviceConnect.Cli
 		private static DeviceConnectApi Connect()
 		{
 			var api = new DeviceConnectApi();
-			api.Connect(_host, HubPort);
-			if (_apikey == null)
-				_session = api.Login(_username, _password);
-			else
-				_session = api.LoginWithApiKey(_username, _apikey);
+			try
+			{
+				api.Connect(_host, HubPort);
+				if (_apikey == null)
+					_session = api.Login(_username, _password);
+				else
+					_session = api.LoginWithApiKey(_username, _apikey);
+			}
+			catch
+			{
+				api.Dispose();
+				throw;
+			}
 			return api;
 		}
 
@@ -564,10 +572,15 @@ namespace BeldaRen.DeviceConnect.Cli
 					{
 						try
 						{
-							var api = new DeviceConnectApi();
-							api.Connect(_host, HubPort);
-							api.Login(_username, _password);
-							PrintLine("{0} done", counter);
+							using (var api = new DeviceConnectApi())
+							{
+								api.Connect(_host, HubPort);
+								if (_apikey == null)
+									api.Login(_username, _password);
+								else
+									api.LoginWithApiKey(_username, _apikey);
+								PrintLine("{0} done", counter);
+							}
 						}
 						catch (Exception ex)
 						{
@@ -593,16 +606,16 @@ namespace BeldaRen.DeviceConnect.Cli
 			var apps = _api.GetAllApplications(false);
 			var apiToken = _api.GetMyApiToken();
 
-			var tester = new AppiumSelfTester(_api.Hub, options, _host, devices, apps, _username, apiToken);
-			tester.Run().Wait();
+			using (var tester = new AppiumSelfTester(_api.Hub, options, _host, devices, apps, _username, apiToken))
+				tester.Run().Wait();
 		}
 
 		private static void NativeBrowserSelfTest(String options)
 		{
 			EnsureConnection();
 
-			var tester = new NativeBrowserSelfTester(_api, options, _host);
-			tester.Run().Wait();
+			using (var tester = new NativeBrowserSelfTester(_api, options, _host))
+				tester.Run().Wait();
 		}
 
 		private static void ConcurrencyTest1()
@@ -1034,8 +1047,9 @@ namespace BeldaRen.DeviceConnect.Cli
 			{
 				var options = GetApplicationOptions() == null ? new List<IPropertyValue>() : GetApplicationOptions().ToList() ?? new List<IPropertyValue>();
 				options.Add(PropertyValue.Create("ForceInstall", true));
-				_api.InstallApplication(device, app, options.ToArray(), true);
-				return;
+				result = _api.InstallApplication(device, app, options.ToArray(), true);
+				if (result.IsSuccess)
+					return;
 			}
 
 			throw new Exception(result.Message);
@@ -1556,7 +1570,7 @@ namespace BeldaRen.DeviceConnect.Cli
 		// Reboot USB Hub
 		private static void UsbHubReboot(Queue<CommandOption> options, String usbHubSerialNumber)
 		{
-			Hub.UsbHubReboot(usbHubSerialNumber);
+			Hub.UsbHubReboot(usbHubSerialNumber).Wait();
 		}
 
 		private static void Gateways(Queue<CommandOption> options)
@@ -1898,13 +1912,15 @@ namespace BeldaRen.DeviceConnect.Cli
 		{
 			if (Platform.IsMono)
 				return false;
-			var key = Registry.ClassesRoot.OpenSubKey("airstream");
-			if (key == null)
-				return false;
+			using (var key = Registry.ClassesRoot.OpenSubKey("airstream"))
+			{
+				if (key == null)
+					return false;
 
-			if (key.GetValue("URL Protocol") == null)
-				return false;
-			return true;
+				if (key.GetValue("URL Protocol") == null)
+					return false;
+				return true;
+			}
 		}
 
 		private static void Scale(string percent)
@@ -2019,7 +2035,7 @@ namespace BeldaRen.DeviceConnect.Cli
 				foreach (var p in properties)
 					sb.AppendLine(String.Format("\t{0}:\t{1}", p.DisplayName, Csv.GetPropertyValue(obj, p, false)));
 
-				if (itemCount != objs.Length)
+				if (single && itemCount <= objs.Length)
 					sb.AppendLine();
 			}
 

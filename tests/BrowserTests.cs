@@ -84,6 +84,9 @@ namespace DeviceConnect.Tests
             var inventory = JObject.Parse(log.Split('\n').First(l => l.Contains("Inventory: {\"url\":\"" + Pages + "second.html")).Split(new[] { "Inventory: " }, StringSplitOptions.None)[1]);
             Assert.Equal(new[] { "para:Second page", "go:Go" }, inventory["elements"].Select(e => $"{e["id"]}:{e["text"]}"));
             Assert.True((double)inventory["elements"][1]["rect"]["height"] > 0);
+
+            // A case that names no device runs on any device of its system.
+            Assert.Contains($" {os}-document[any][0] passed.", Run($"'{os}-document': {{ 'uris': ['{Pages}first.html'] }}"));
         }
 
         [Fact]

@@ -132,6 +132,12 @@ namespace BeldaRen.DeviceConnect.Cli
             var data = new byte[8192];
             var bytesRead = 0;
             client.ConnectEvent.WaitOne();
+            if (!client.IsConnected)
+            {
+                // The connection failed, or ended at once, and was closed.
+                client.ConnectEvent.Dispose();
+                return;
+            }
 
             var i = 0;
             try
@@ -172,6 +178,7 @@ namespace BeldaRen.DeviceConnect.Cli
             // We are done reading from the stream. Close the data sink connection
             _gateway.Close(connectionId, i++);
             CloseConnection(connectionId);
+            client.ConnectEvent.Dispose();
         }
 
         void IDataSinkService.OnConnected(int connectionId)
@@ -201,7 +208,7 @@ namespace BeldaRen.DeviceConnect.Cli
                 Client client;
                 if (_clients.TryGetValue(connectionId, out client))
                 {
-                    client.IsConnected = true;
+                    client.IsConnected = false;
                     client.ConnectEvent.Set();
                 }
             }

@@ -114,12 +114,7 @@ namespace BeldaRen.DeviceConnect.Cli
         {
             var parts = new HashSet<string>((options ?? "").Split(','));
             var configArg = GetOptionString(parts, "config");
-            if (configArg != null)
-            {
-                return Json.Deserialize<NativeBrowserSelfTestConfiguration>(File.ReadAllText(configArg));
-            }
-
-            var config = new NativeBrowserSelfTestConfiguration();
+            var config = configArg != null ? Json.Deserialize<NativeBrowserSelfTestConfiguration>(File.ReadAllText(configArg)) : new NativeBrowserSelfTestConfiguration();
             var ids = (from f in parts
                        where f.StartsWith("udid-")
                        select f
@@ -128,13 +123,13 @@ namespace BeldaRen.DeviceConnect.Cli
 
             config.Iterations = GetOptionInt32(parts, "iterations", config.Iterations);
             config.Concurrency = GetOptionInt32(parts, "concurrency", config.Concurrency);
-            config.Verbose = parts.Contains("verbose");
+            config.Verbose |= parts.Contains("verbose");
             config.MaxErrorLines = GetOptionInt32(parts, "maxerrorlines", config.MaxErrorLines);
 
             foreach (var idString in ids)
             {
                 var name = idString[0].Replace("udid-", "");
-                config.TestCases.Activate(name).Udids.Add(idString[1]);
+                config.TestCases.Activate(name).Udids.AddRange(idString.Skip(1).Take(1));
             }
 
             return config;
@@ -158,7 +153,7 @@ namespace BeldaRen.DeviceConnect.Cli
 
         string Timestamp(TimeSpan elapsed)
         {
-            return $"{(int)elapsed.TotalHours:D2}:{elapsed.Minutes:D2}:{elapsed.Seconds:D2}.{elapsed.Milliseconds:D4}";
+            return $"{(int)elapsed.TotalHours:D2}:{elapsed.Minutes:D2}:{elapsed.Seconds:D2}.{elapsed.Milliseconds:D3}";
 
         }
 

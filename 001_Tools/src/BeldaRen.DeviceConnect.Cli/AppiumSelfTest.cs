@@ -128,28 +128,23 @@ namespace BeldaRen.DeviceConnect.Cli
         {
             var flags = new HashSet<string>((options ?? "").Split(','));
 
-            // If this is non-null, deserialize that from the file.
+            // If this is non-null, deserialize that from the file; the other options override its values.
             var configFile = GetOptionString(flags, "config");
-            if (configFile != null)
-            {
-                return Json.Deserialize<AppiumSelfTestConfiguration>(File.ReadAllText(configFile));
-            }
-
-            var config = new AppiumSelfTestConfiguration();
+            var config = configFile != null ? Json.Deserialize<AppiumSelfTestConfiguration>(File.ReadAllText(configFile)) : new AppiumSelfTestConfiguration();
 
             // Extract any key/value pairs that are in the form "udid-<app>" and map it back to udid in the initial parse.
             var udids = flags.Where(f => f.StartsWith("udid-")).Select(u => u.Split('=')).ToArray();
 
             config.Iterations = GetOptionInt32(flags, "iterations", config.Iterations);
             config.Concurrency = GetOptionInt32(flags, "concurrency", config.Concurrency);
-            config.Verbose = flags.Contains("verbose");
+            config.Verbose |= flags.Contains("verbose");
             config.MaxErrorLines = GetOptionInt32(flags, "maxerrorlines", config.MaxErrorLines);
 
             foreach (var kv in udids)
             {
                 var app = kv[0].Replace("udid-", "");
 
-                config.TestCases.Activate(app).Udids.Add(kv[1]);
+                config.TestCases.Activate(app).Udids.AddRange(kv.Skip(1).Take(1));
             }
 
             return config;
@@ -186,7 +181,7 @@ namespace BeldaRen.DeviceConnect.Cli
             _timer.Start();
         }
 
-        private string Timestamp(TimeSpan elapsed) => $"{(int) elapsed.TotalHours:D2}:{elapsed.Minutes:D2}:{elapsed.Seconds:D2}.{elapsed.Milliseconds:D4}";
+        private string Timestamp(TimeSpan elapsed) => $"{(int) elapsed.TotalHours:D2}:{elapsed.Minutes:D2}:{elapsed.Seconds:D2}.{elapsed.Milliseconds:D3}";
 
         private string FilenameTimestamp(TimeSpan elapsed) => Timestamp(elapsed).Replace(':', '-');
 

@@ -124,11 +124,12 @@ namespace BeldaRen.DeviceConnect.Cli
 
             if (captureInterval != null)
             {
+                var cancel = _cts.Token;
                 Task.Factory.StartNew(async () =>
                 {
                     while (true)
                     {
-                        await Task.Delay(captureInterval.Value);
+                        await Task.Delay(captureInterval.Value, cancel);
                         await SystemLogCapture("Interval");
                     }
                 }).Unwrap().Forget();

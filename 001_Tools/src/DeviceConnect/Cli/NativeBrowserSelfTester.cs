@@ -134,11 +134,12 @@ namespace BeldaRen.DeviceConnect.Cli
 
             if (captureInterval != null)
             {
+                var cancel = _cts.Token;
                 Task.Factory.StartNew(async () =>
                 {
                     while (true)
                     {
-                        await Task.Delay(captureInterval.Value);
+                        await Task.Delay(captureInterval.Value, cancel);
                         await SystemLogCapture("Interval");
                     }
                 }).Unwrap().Forget();
@@ -335,11 +336,14 @@ namespace BeldaRen.DeviceConnect.Cli
 
                 var udid = UdidForTest(testName, index);
 
-                var device = _devices.FirstOrDefault(d => d.VendorUniqueIdentifier == udid);
+                // A case that names no device runs on any available device of its system.
+                var device = _devices.FirstOrDefault(d => udid == null ? d.OperatingSystem == os && d.Enabled && d.Availability == DeviceAvailabilityStatus.Available : d.VendorUniqueIdentifier == udid);
                 if (device == null)
                 {
                     throw new Exception($"Unable to find device with UDID {udid}");
                 }
+
+                udid = device.VendorUniqueIdentifier;
 
                 var ticket = _api.RetainDevice(device);
                 if ( ticket == null )

@@ -163,6 +163,7 @@ namespace BeldaRen.DeviceConnect.Cli {
 
             var webViewDebugProcessId = new IOSWebViewDebugProcessId(0, IOSWebViewKind.WKWebViewNative, 0);
             var client = new IOSWebDebuggingProtocolClient(webViewDebugProcessId);
+            _client = client;
             var deviceIdentifier = webViewDebugProcessId.ToString();
             var deviceLocalPort = 10170;
             var resource = new DeviceConnectProxyAsync.Resource(deviceLocalPort.ToString(), deviceIdentifier);
@@ -183,6 +184,7 @@ namespace BeldaRen.DeviceConnect.Cli {
         /// <returns>A Task that can be awaited to obtain the ChromeDebuggingProtocolClient.</returns>
         private async Task<ChromeDebuggingProtocolClient> InitializeChromeDebuggingProtocolClient() {
             var client = new ChromeDebuggingProtocolClient();
+            _client = client;
 
             _proxy = new DeviceConnectProxyAsync(_host, _peer, _ticket, new DefaultLogProvider(), "NativeBrowserTestClient", _cancel);
             await _proxy.Initialized;
@@ -201,6 +203,10 @@ namespace BeldaRen.DeviceConnect.Cli {
                 _trace.Debug(string.Format("json: {0}", result));
 
                 var array = JsonConvert.DeserializeObject<JArray>(result);
+                if (array.Count == 0) {
+                    throw new Exception("The browser has no page to debug.");
+                }
+
                 var url = (string)(array[0]["webSocketDebuggerUrl"]);
                 _trace.Debug(string.Format("Connecting CDBP WS URL: {0}", url));
                 await client.Connect(url, _cancel);
@@ -284,7 +290,7 @@ namespace BeldaRen.DeviceConnect.Cli {
             using (var stream = Resources.GetResource(Assembly.GetExecutingAssembly(), "inventory.js"))
             using (var reader = new StreamReader(stream)) {
                 string script = await reader.ReadToEndAsync();
-                ChromeDebuggingProtocolMessage message = await _client.RuntimeEvaluate(script, _cancel);
+                ChromeDebuggingProtocolMessage message = await _client.RuntimeEvaluate(script, cancel);
                 CheckMessage(message, "InjectInventoryScript");
             }
         }
@@ -296,7 +302,7 @@ namespace BeldaRen.DeviceConnect.Cli {
         /// <returns>A Task that can be awaited to obtain the inventory string.</returns>
         public async Task<string> GetInventory(CancellationToken cancel) {
             _trace.Debug("Get inventory");
-            ChromeDebuggingProtocolMessage message = await _client.RuntimeEvaluate("__trust__.inventoryWithContentGeometry()", _cancel);
+            ChromeDebuggingProtocolMessage message = await _client.RuntimeEvaluate("__trust__.inventoryWithContentGeometry()", cancel);
             CheckMessage(message, "GetInventory");
             var result = message.Result?["value"]?.ToString();
             _trace.Debug(string.Format("Inventory: {0}", result));

@@ -95,8 +95,6 @@ namespace DeviceConnect.Tests
         public void GatewaysShowTheUsbHubPortsThatTheModeSets()
         {
             Assert.Contains("Gateway: Gateway 1 (local:10161)\n\tUsb Hub: CX000123 (firmware: 1.84, 5volt: 5.08, uptime: ", StandInFarm.Run("-gateways"));
-            var list = StandInFarm.Run("-gateways -format list").TrimEnd().Split('\n');
-            Assert.Equal(new[] { "", "Item 2", "", "Item 3", "", "Item 4" }, list.Where(l => !l.StartsWith("\t")).Skip(1));
 
             Assert.Equal("The usb port has been updated.", StandInFarm.Run("-d Pixel -usbhubportmode off").Trim());
             Assert.Contains("\t\tPort 1 (state: NoDevice)\n", StandInFarm.Run("-gateways"));

@@ -409,10 +409,8 @@ namespace BeldaRen.AirStream.Protocol
                 this.Disconnect();
             }
 
-            private async Task<bool> ReadExactly(byte[] buffer)
+            private async Task<bool> ReadExactly(byte[] buffer, int offset = 0)
             {
-                var offset = 0;
-
                 while (offset < buffer.Length)
                 {
                     var read = await _stream.ReadAsync(buffer, offset, buffer.Length - offset).ConfigureAwait(false);
@@ -437,24 +435,18 @@ namespace BeldaRen.AirStream.Protocol
                 var body = new byte[Math.Min(length, 0x10000)];
                 var offset = 0;
 
-                while (offset < length)
+                while (await this.ReadExactly(body, offset).ConfigureAwait(false))
                 {
-                    if (offset == body.Length)
+                    if (body.Length == length)
                     {
-                        Array.Resize(ref body, (int)Math.Min(length, 2L * body.Length));
+                        return body;
                     }
 
-                    var read = await _stream.ReadAsync(body, offset, body.Length - offset).ConfigureAwait(false);
-
-                    if (read == 0)
-                    {
-                        return null;
-                    }
-
-                    offset += read;
+                    offset = body.Length;
+                    Array.Resize(ref body, (int)Math.Min(length, 2L * body.Length));
                 }
 
-                return body;
+                return null;
             }
 
             private void Dispatch(byte[] body)

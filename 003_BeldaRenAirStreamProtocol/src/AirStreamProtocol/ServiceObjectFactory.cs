@@ -107,10 +107,9 @@ namespace BeldaRen.AirStream.Protocol
                 if (responseChannel != 0)
                 {
                     // A result that cannot be sent is answered with the fault that stopped it, and no value.
-                    task.ContinueWith((t, state) => this.SendResult(t, valueType, (MessageDispatchContinuationState)state),
-                        new MessageDispatchContinuationState(context, responseChannel), TaskContinuationOptions.ExecuteSynchronously)
-                        .ContinueWith((t, state) => this.SendResult(t, typeof(INull), (MessageDispatchContinuationState)state),
-                        new MessageDispatchContinuationState(context, responseChannel), TaskContinuationOptions.OnlyOnFaulted).Forget();
+                    var continuation = new MessageDispatchContinuationState(context, responseChannel);
+                    task.ContinueWith((t, state) => this.SendResult(t, valueType, (MessageDispatchContinuationState)state), continuation, TaskContinuationOptions.ExecuteSynchronously)
+                        .ContinueWith((t, state) => this.SendResult(t, typeof(INull), (MessageDispatchContinuationState)state), continuation, TaskContinuationOptions.OnlyOnFaulted).Forget();
                 }
             };
         }

@@ -36,7 +36,7 @@ namespace BeldaRen.AirStream.Protocol
 
                 _remotePeer = _localPeer.Connect(_host, _port).Result;
 
-                _boundService = ((IAirStreamPeer)_remotePeer).GetService<T>(_serviceName).Result;
+                _boundService = _remotePeer.GetService<T>(_serviceName).Result;
             }
 
             return _boundService;

@@ -91,8 +91,7 @@ namespace BeldaRen.AirStream.Protocol
         public static string ReadString(BinaryReader reader)
         {
             var buffChars = Codec.ReadLengthPrefixed(reader);
-            var theString = Encoding.UTF8.GetString(buffChars);
-            return theString;
+            return Encoding.UTF8.GetString(buffChars);
         }
 
         public static void WriteString(BinaryWriter writer, string str)

@@ -192,7 +192,6 @@ namespace BeldaRen.DeviceConnect.Cli
 			var agg = ex as AggregateException;
 			if (agg != null)
 			{
-				var aggEx = (AggregateException)ex;
 				var builder = new StringBuilder();
 				builder.AppendLine(ex.ToString());
 				return builder.ToString();
@@ -654,7 +653,7 @@ namespace BeldaRen.DeviceConnect.Cli
 						return;
 					}
 
-					var _ = api.GetAllDevices().Where(d => ((IDeviceDescription)d).SerialNumber == serial).First();
+					var _ = api.GetAllDevices().Where(d => d.SerialNumber == serial).First();
 				}
 			}
 
@@ -1045,7 +1044,7 @@ namespace BeldaRen.DeviceConnect.Cli
 
 			if (_retry && result.Recoverable)
 			{
-				var options = GetApplicationOptions() == null ? new List<IPropertyValue>() : GetApplicationOptions().ToList() ?? new List<IPropertyValue>();
+				var options = GetApplicationOptions() == null ? new List<IPropertyValue>() : GetApplicationOptions().ToList();
 				options.Add(PropertyValue.Create("ForceInstall", true));
 				result = _api.InstallApplication(device, app, options.ToArray(), true);
 				if (result.IsSuccess)
@@ -1119,8 +1118,8 @@ namespace BeldaRen.DeviceConnect.Cli
 			// Create a source dataset
 			var allDevices = _api.GetAllDevices()
 				.Where(t => !t.Deleted)
-				.OrderBy(d => ((IDeviceDescription)d).Name)
-				.Select(d => new { Device = d, Text = string.Format(" {0} ({1} {2} {3} {4} {5}){6}", ((IDeviceDescription)d).Name, ((IDeviceDescription)d).FriendlyModel, ((IDeviceDescription)d).OperatingSystem, ((IDeviceDescription)d).OperatingSystemVersion, ((IDeviceDescription)d).SerialNumber, d.Enabled ? "Enabled" : "Disabled", (d.RetainedById != null && d.RetainedById != Guid.Empty) ? " [" + d.RetainedByDisplayName + "]" : "") }).ToArray();
+				.OrderBy(d => d.Name)
+				.Select(d => new { Device = d, Text = string.Format(" {0} ({1} {2} {3} {4} {5}){6}", d.Name, d.FriendlyModel, d.OperatingSystem, d.OperatingSystemVersion, d.SerialNumber, d.Enabled ? "Enabled" : "Disabled", (d.RetainedById != null && d.RetainedById != Guid.Empty) ? " [" + d.RetainedByDisplayName + "]" : "") }).ToArray();
 
 			// Default options
 			bool simpleOutput = true;
@@ -1146,7 +1145,7 @@ namespace BeldaRen.DeviceConnect.Cli
 					}
 					else if (Utility.TryParseEnumName(part, true, out osFilter))
 					{
-						allDevices = allDevices.Where(d => ((IDeviceDescription)d.Device).OperatingSystem == osFilter).ToArray();
+						allDevices = allDevices.Where(d => d.Device.OperatingSystem == osFilter).ToArray();
 					}
 					else if (part == "all")
 					{
@@ -1195,7 +1194,7 @@ namespace BeldaRen.DeviceConnect.Cli
 			}).ToArray();
 
 			if (_os != null)
-				allDevices = allDevices.Where(d => ((IDeviceDescription)d.Device).OperatingSystem == _os.Value).ToArray();
+				allDevices = allDevices.Where(d => d.Device.OperatingSystem == _os.Value).ToArray();
 
 			if (enabledFilter != null)
 				allDevices = allDevices.Where(d => d.Device.Enabled == enabledFilter.Value).ToArray();
@@ -1287,11 +1286,11 @@ namespace BeldaRen.DeviceConnect.Cli
 			EnsureConnection();
 
 			var devices = _api.GetAllDevices()
-				.OrderBy(d => ((IDeviceDescription)d).Name).ToArray();
+				.OrderBy(d => d.Name).ToArray();
 
 			var regex = WildcardsToRegex(_deviceName);
 			return FilterDevices(
-				devices.Where(d => regex.IsMatch(((IDeviceDescription)d).Name)),
+				devices.Where(d => regex.IsMatch(d.Name)),
 				suggestedDeviceOS,
 				includeOffline,
 				includeDisabled);
@@ -1300,7 +1299,7 @@ namespace BeldaRen.DeviceConnect.Cli
 		private static IEnumerable<IDevice> FilterDevices(IEnumerable<IDevice> devices, DeviceOperatingSystem os, bool includeOffline, bool includeDisabled)
 		{
 			if (os != DeviceOperatingSystem.Auto)
-				devices = devices.Where(t => ((IDeviceDescription)t).OperatingSystem == os);
+				devices = devices.Where(t => t.OperatingSystem == os);
 
 			if (!includeOffline)
 				devices = devices.Where(d => d.Availability != DeviceAvailabilityStatus.Unavailable);
@@ -1327,7 +1326,7 @@ namespace BeldaRen.DeviceConnect.Cli
 		{
 			EnsureConnection();
 			var devices = _api.GetAllDevices()
-				.OrderBy(d => ((IDeviceDescription)d).Name).ToArray();
+				.OrderBy(d => d.Name).ToArray();
 
 			IDevice one = null;
 
@@ -1362,19 +1361,19 @@ namespace BeldaRen.DeviceConnect.Cli
 
 		private static IDevice GetDeviceCore(IDevice[] devices)
 		{
-			var one = devices.FirstOrDefault(d => string.Compare(((IDeviceDescription)d).Id.ToString(), _deviceName, true) == 0);
+			var one = devices.FirstOrDefault(d => string.Compare(d.Id.ToString(), _deviceName, true) == 0);
 			if (one != null)
 				return one;
 
-			one = devices.FirstOrDefault(d => string.Compare(((IDeviceDescription)d).SerialNumber, _deviceName, true) == 0);
+			one = devices.FirstOrDefault(d => string.Compare(d.SerialNumber, _deviceName, true) == 0);
 			if (one != null)
 				return one;
 
-			one = devices.FirstOrDefault(d => String.Compare(((IDeviceDescription)d).Name, _deviceName, true) == 0);
+			one = devices.FirstOrDefault(d => String.Compare(d.Name, _deviceName, true) == 0);
 			if (one != null)
 				return one;
 
-			one = devices.FirstOrDefault(d => ((IDeviceDescription)d).Name.StartsWith(_deviceName, StringComparison.CurrentCultureIgnoreCase));
+			one = devices.FirstOrDefault(d => d.Name.StartsWith(_deviceName, StringComparison.CurrentCultureIgnoreCase));
 
 			return one;
 		}
@@ -1717,7 +1716,7 @@ namespace BeldaRen.DeviceConnect.Cli
 		private static void UserPassword(IUser user, CommandOption command, Queue<CommandOption> options)
 		{
 			var result = _api.Hub.UpdateUser(user, command.Parameter).Result;
-			PrintLine(result.IsSuccess ? "Successfully updated password." : (string)result.Message);
+			PrintLine(result.IsSuccess ? "Successfully updated password." : result.Message);
 		}
 
 		private static void ImportUsers(string file)

@@ -9,7 +9,7 @@ namespace BeldaRen.AirStream.Configuration
 	{
 		private static readonly AirStreamConfiguration _config;
 
-		private static readonly Lazy<bool> _useAndroidInstrumenatationPackage;
+		private static readonly Lazy<bool> _useAndroidInstrumentationPackage;
 
 		private static readonly Lazy<bool> _skipAndroidInstrumenting;
 
@@ -17,7 +17,7 @@ namespace BeldaRen.AirStream.Configuration
 		{
 			_config = AirStreamConfiguration.Default;
 
-			_useAndroidInstrumenatationPackage =
+			_useAndroidInstrumentationPackage =
 				new Lazy<bool> (() => _config.GetBool ("UseAndroidInstrumentationPackage"));
 
 			_skipAndroidInstrumenting =
@@ -30,7 +30,7 @@ namespace BeldaRen.AirStream.Configuration
         /// <summary>
         /// Gets a value indicating whether to use the instrumentation package with android instead of instrumenting the APK directly.
         /// </summary>
-        public static bool UseAndroidInstrumentationPackage { get { return _useAndroidInstrumenatationPackage.Value; } }
+        public static bool UseAndroidInstrumentationPackage { get { return _useAndroidInstrumentationPackage.Value; } }
 
         /// <summary>
         /// Gets a value indicating whether to skip APK instrumenting, for developer use only.

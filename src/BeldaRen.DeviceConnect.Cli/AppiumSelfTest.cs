@@ -310,9 +310,9 @@ namespace BeldaRen.DeviceConnect.Cli
                     break;
 
                 case TaskStatus.Faulted:
-                    var ex = $"Faulted:\n{task.Exception}";
+                    var message = $"Faulted:\n{task.Exception}";
 
-                    File.WriteAllText(file, ex);
+                    File.WriteAllText(file, message);
                     break;
 
                 default:

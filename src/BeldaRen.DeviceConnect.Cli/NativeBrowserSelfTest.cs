@@ -126,10 +126,10 @@ namespace BeldaRen.DeviceConnect.Cli
             config.Verbose |= parts.Contains("verbose");
             config.MaxErrorLines = GetOptionInt32(parts, "maxerrorlines", config.MaxErrorLines);
 
-            foreach (var idString in ids)
+            foreach (var kv in ids)
             {
-                var name = idString[0].Replace("udid-", "");
-                config.TestCases.Activate(name).Udids.AddRange(idString.Skip(1).Take(1));
+                var name = kv[0].Replace("udid-", "");
+                config.TestCases.Activate(name).Udids.AddRange(kv.Skip(1).Take(1));
             }
 
             return config;
@@ -218,11 +218,11 @@ namespace BeldaRen.DeviceConnect.Cli
 
         public async Task SystemLogCapture(IDevice[] devices, string baseDir, string reason, IAirStreamHubService hub)
         {
-            var num = Interlocked.Increment(ref _systemCaptureCounter);
-            var d = Path.Combine(baseDir, $"Logs-{num:D4}-{reason}-{FilenameTimestamp(_timer.Elapsed)}");
+            var captureIndex = Interlocked.Increment(ref _systemCaptureCounter);
+            var path = Path.Combine(baseDir, $"Logs-{captureIndex:D4}-{reason}-{FilenameTimestamp(_timer.Elapsed)}");
             var deviceLogs = devices.ToDictionary(t => t.VendorUniqueIdentifier, t => hub.GetLogBuffer(t.Id));
 
-            Directory.CreateDirectory(d);
+            Directory.CreateDirectory(path);
 
             try
             {
@@ -232,7 +232,7 @@ namespace BeldaRen.DeviceConnect.Cli
 
             foreach (var kv in deviceLogs)
             {
-                WriteTaskOutput(Path.Combine(d, kv.Key.CleanFilename() + ".log"), kv.Value, t => t.SafeResult().Data);
+                WriteTaskOutput(Path.Combine(path, kv.Key.CleanFilename() + ".log"), kv.Value, t => t.SafeResult().Data);
             }
         }
 
@@ -244,8 +244,8 @@ namespace BeldaRen.DeviceConnect.Cli
                     File.WriteAllText(file, "Task cancelled.");
                     break;
                 case TaskStatus.Faulted:
-                    var b = $"Faulted:\n{task.Exception}";
-                    File.WriteAllText(file, b);
+                    var message = $"Faulted:\n{task.Exception}";
+                    File.WriteAllText(file, message);
                     break;
                 default:
                     File.WriteAllText(file, get(task));

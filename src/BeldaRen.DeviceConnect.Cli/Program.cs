@@ -1004,7 +1004,7 @@ namespace BeldaRen.DeviceConnect.Cli
 				return;
 			}
 
-			var apple = apps
+			var operatingSystems = apps
 				.OrderBy(a => a.DisplayName)
 				.ThenByDescending(a => a.Version)
 				.ThenByDescending(a => a.BuildVersion)
@@ -1017,7 +1017,7 @@ namespace BeldaRen.DeviceConnect.Cli
 				.OrderBy(a => a.Key)
 				.ToArray();
 
-			foreach (var operatingSystem in apple)
+			foreach (var operatingSystem in operatingSystems)
 			{
 				PrintLine("{0}:", operatingSystem.Key);
 				foreach (var g in operatingSystem.GroupBy(a => a.NameAndVersion))
@@ -1452,19 +1452,19 @@ namespace BeldaRen.DeviceConnect.Cli
 			if (_ticket == null)
 				Retain();
 
-			var sep = portStr.Trim().Split(' ');
+			var ports = portStr.Trim().Split(' ');
 
 			int port;
-			if (!int.TryParse(sep[0], out port))
-				throw new CliException("InvalidPort", "Invalid port number: {0}.", sep[0]);
+			if (!int.TryParse(ports[0], out port))
+				throw new CliException("InvalidPort", "Invalid port number: {0}.", ports[0]);
 
-			var device = port;
+			var devicePort = port;
 
-			if (sep.Length > 1 && !int.TryParse(sep[1], out device))
-				throw new CliException("InvalidPort", "Invalid port number: {0}.", sep[1]);
+			if (ports.Length > 1 && !int.TryParse(ports[1], out devicePort))
+				throw new CliException("InvalidPort", "Invalid port number: {0}.", ports[1]);
 
 			var proxy = new DeviceConnectProxy(_ticket, _host);
-			proxy.Start(port, device);
+			proxy.Start(port, devicePort);
 
 			// Keep main thread alive.
 			_hasForwardedPorts = true;
@@ -2024,17 +2024,17 @@ namespace BeldaRen.DeviceConnect.Cli
 				return "No items.";
 
 			var properties = Csv.GetSerializeProperties(typeof(T), flatDef);
-			var single = objs.Length > 1;
+			var multiple = objs.Length > 1;
 			var sb = new StringBuilder();
 			var itemCount = 1;
 			foreach (var obj in objs)
 			{
-				if (single)
+				if (multiple)
 					sb.AppendLine("Item " + itemCount++);
 				foreach (var p in properties)
 					sb.AppendLine(String.Format("\t{0}:\t{1}", p.DisplayName, Csv.GetPropertyValue(obj, p, false)));
 
-				if (single && itemCount <= objs.Length)
+				if (multiple && itemCount <= objs.Length)
 					sb.AppendLine();
 			}
 

@@ -54,7 +54,7 @@ namespace BeldaRen.DeviceConnect.Cli
             _peer.AddService<IDataSinkService, DeviceConnectProxy>(DataSinkServiceName, DataSinkServiceVersion);
 
             _gatewayPeer = _peer.Connect(_ticket.GatewayAddress ?? _fallbackAddress, _ticket.GatewayPort, "dC CLI:Gateway").Result;
-            _gateway = _gatewayPeer.GetService<IAirStreamGatewayService>("com.lanvinor.airstream.gateway", 1).Result;
+            _gateway = _gatewayPeer.GetService<IAirStreamGatewayService>(AirStreamGatewayServiceConstants.ServiceName, AirStreamGatewayServiceConstants.ServiceVersion).Result;
 
             var redeemResult = _gateway.RedeemTicket(_ticket).Result;
 

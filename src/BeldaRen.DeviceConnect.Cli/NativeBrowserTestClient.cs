@@ -119,7 +119,7 @@ namespace BeldaRen.DeviceConnect.Cli {
             _cancel = cancel;
 
             _peer = new AirStreamPeer(new AirStreamPeerConfiguration { ServiceFactory = this, TotalNetworkBufferSize = 1048576 });
-            _peer.AddService<IDataSinkService, DeviceConnectProxyAsync>("com.beldareninc.datasinkasync", 1);
+            _peer.AddService<IDataSinkService, DeviceConnectProxyAsync>(DeviceConnectProxyAsync.DataSinkServiceName, 1);
 
             Initialized = InitializeAsync();
         }
@@ -263,7 +263,7 @@ namespace BeldaRen.DeviceConnect.Cli {
         /// <returns>A Task that can be awaited for completion.</returns>
         private async Task LaunchWebBrowser() {
             _trace.Debug("Launching web browser...");
-            var properties = PropertyValue.CreateArray("native-automation", "true");
+            var properties = PropertyValue.CreateArray(ApplicationLaunchOptions.NativeAutomation, "true");
             await _gateway.LaunchWebBrowser(_ticket.DeviceVendorUniqueIdentifier, properties);
             _trace.Debug("Web browser launched.");
         }

@@ -743,7 +743,7 @@ namespace BeldaRen.DeviceConnect.Cli
 		private static IPropertyValue[] GetApplicationOptions()
 		{
 			if (_nativeAutomation)
-				return PropertyValue.CreateArray("native-automation", "true");
+				return PropertyValue.CreateArray(ApplicationLaunchOptions.NativeAutomation, "true");
 
 			return null;
 		}
